@@ -1,0 +1,8 @@
+namespace ZENVIVEL.ReportService
+{
+    internal enum TableListOptions
+    {
+        UsedTablesAndFields = 0,
+        AllTablesAndFields = 1,
+    }
+}

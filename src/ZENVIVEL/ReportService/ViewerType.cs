@@ -1,0 +1,9 @@
+namespace ZENVIVEL.ReportService
+{
+    public enum ViewerType
+    {
+        Pdf = 0,
+        CrystalReport = 1,
+        None = 2,
+    }
+}
