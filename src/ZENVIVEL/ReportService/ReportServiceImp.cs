@@ -388,7 +388,7 @@ namespace ZENVIVEL.ReportService
                     AddReport(configFile, report);
                 }
 
-                if (viewerType == ViewerType.PDF
+                if (viewerType == ViewerType.Pdf
                     && !IsPdfReady(true))
                     return;
 
@@ -399,7 +399,7 @@ namespace ZENVIVEL.ReportService
                 viewer.ReportTitle = report.ReportTitle;
                 viewer.ReportSchemaFile = report.ReportSchemaFile;
                 viewer.ReportDataFile = report.ReportData;
-                if (viewerType == ViewerType.PDF)
+                if (viewerType == ViewerType.Pdf)
                 {
                     string tempPdfFile = GetTempPdfFilename(report.ReportTitle);
                     report.Export(tempPdfFile);
@@ -454,7 +454,7 @@ namespace ZENVIVEL.ReportService
             {
                 return 255;
             }
-            else if (viewerType == ViewerType.PDF)
+            else if (viewerType == ViewerType.Pdf)
             {
                 if (IsPdfReady(false))
                 {

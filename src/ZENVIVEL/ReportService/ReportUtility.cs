@@ -11,13 +11,6 @@ using CrystalDecisions.Shared;
 
 namespace ZENVIVEL.ReportService
 {
-    public enum ViewerType
-    {
-        CrystalReport,
-        Pdf,
-        None
-    }
-
     /// <summary>
     /// 报表工具
     /// </summary>

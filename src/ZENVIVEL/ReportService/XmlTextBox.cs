@@ -16,7 +16,7 @@ using System.Xml;
 using System.Drawing.Printing;
 using ZENVIVEL.LogService;
 
-namespace ZENVIVEL.ReportService
+namespace ZENVIVEL.ReportService.Controls
 {
 	public class XmlTextBox : System.Windows.Forms.UserControl
 	{
