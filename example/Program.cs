@@ -1,0 +1,87 @@
+/*
+ * A short host for the report library: it does the host application's part and no more. It
+ * creates its main form and a ReportServiceImp on the UI thread, hands the service the form, its
+ * client name and connection settings (App.config), runs one command on a worker thread and
+ * prints the service's report counts.
+ */
+using System;
+using System.Configuration;
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+using EdmReportService;
+using ZENVIVEL.ReportService;
+
+namespace ReportHost
+{
+    static class Program
+    {
+        const string Usage = "usage: ReportHost load|load-async|tables|unload CONFIG";
+
+        [STAThread]
+        static int Main(string[] args)
+        {
+            if (args.Length < 2)
+            {
+                Console.Error.WriteLine(Usage);
+                return 2;
+            }
+            Form mainForm = new Form();
+            mainForm.Text = "Report host";
+            mainForm.WindowState = FormWindowState.Minimized;
+            ReportServiceImp service = new ReportServiceImp();
+            service.SetForm(mainForm);
+            ReportServiceImp.ClientName = ConfigurationManager.AppSettings["ClientName"];
+            EdmConnectionInfo.SetConnectionString(ConfigurationManager.AppSettings["Dsn"], ConfigurationManager.AppSettings["User"], ConfigurationManager.AppSettings["Password"]);
+            int exitCode = 0;
+            mainForm.Shown += (sender, e) => new Thread(() =>
+            {
+                try
+                {
+                    exitCode = Run(service, args);
+                }
+                catch (Exception ex)
+                {
+                    Console.Error.WriteLine(ex);
+                    exitCode = 1;
+                }
+                mainForm.BeginInvoke(new MethodInvoker(mainForm.Close));
+            }).Start();
+            Application.Run(mainForm);
+            service.Dispose();
+            return exitCode;
+        }
+
+        static int Run(ReportServiceImp service, string[] args)
+        {
+            string config = Path.GetFullPath(args[1]);
+            switch (args[0])
+            {
+                case "load":
+                    service.LoadReport(config);
+                    break;
+                case "load-async":
+                    service.LoadReportAsync(config);
+                    break;
+                case "tables":
+                    service.GetTableListXml(config);
+                    break;
+                case "unload":
+                    service.LoadReport(config);
+                    PrintCounts(service);
+                    service.UnloadReport(config);
+                    break;
+                default:
+                    Console.Error.WriteLine(Usage);
+                    return 2;
+            }
+            PrintCounts(service);
+            return 0;
+        }
+
+        static void PrintCounts(ReportServiceImp service)
+        {
+            Console.WriteLine("ReportCount: {0}, open reports: {1}, available reports: {2}", service.ReportCount, service.GetOpenReportCount(), service.GetAvailableReportCount());
+        }
+    }
+}
