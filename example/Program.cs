@@ -16,7 +16,7 @@ namespace ReportHost
 {
     static class Program
     {
-        const string Usage = "usage: ReportHost load|load-async|tables|unload CONFIG";
+        const string Usage = "usage: ReportHost load|load-async|tables|unload CONFIG | export CONFIG DATA [OUTPUT]";
 
         [STAThread]
         static int Main(string[] args)
@@ -70,6 +70,9 @@ namespace ReportHost
                     service.LoadReport(config);
                     PrintCounts(service);
                     service.UnloadReport(config);
+                    break;
+                case "export":
+                    service.ExportReport(config, Path.GetFullPath(args[2]), args.Length > 3 ? Path.GetFullPath(args[3]) : null);
                     break;
                 default:
                     Console.Error.WriteLine(Usage);
