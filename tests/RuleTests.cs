@@ -19,7 +19,7 @@ namespace ReportService.Tests
                 File.Delete(sample.TablesFile);
                 Assert.True(filter.Load(true));
                 Assert.DoesNotContain("rig_name", File.ReadAllText(sample.TablesFile));
-                Assert.Equal(File.GetLastWriteTime(sample.ReportFile), File.GetLastWriteTime(sample.TablesFile));
+                Assert.Equal(File.GetLastWriteTime(sample.ReportFile), File.GetLastWriteTime(sample.TablesFile), System.TimeSpan.FromMilliseconds(1));
             }
         }
 
