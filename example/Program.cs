@@ -16,7 +16,7 @@ namespace ReportHost
 {
     static class Program
     {
-        const string Usage = "usage: ReportHost load|load-async|tables|unload CONFIG | export CONFIG DATA [OUTPUT]";
+        const string Usage = "usage: ReportHost load|load-async|tables|unload CONFIG | export CONFIG DATA [OUTPUT] | preview CONFIG DATA";
 
         [STAThread]
         static int Main(string[] args)
@@ -73,6 +73,15 @@ namespace ReportHost
                     break;
                 case "export":
                     service.ExportReport(config, Path.GetFullPath(args[2]), args.Length > 3 ? Path.GetFullPath(args[3]) : null);
+                    break;
+                case "preview":
+                    string dataCopy = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xml");
+                    File.Copy(args[2], dataCopy);
+                    ManualResetEvent closed = new ManualResetEvent(false);
+                    service.ReportViewerClosed += (sender, e) => closed.Set();
+                    service.PreviewReport(config, dataCopy);
+                    PrintCounts(service);
+                    closed.WaitOne();
                     break;
                 default:
                     Console.Error.WriteLine(Usage);

@@ -44,16 +44,22 @@ namespace AxAcroPDFLib
         }
 
         public void BeginInit() { }
-        public void EndInit() { }
+
+        /// <summary>Creates the control's window, and so its form's, as the reader's control does.</summary>
+        public void EndInit()
+        {
+            if (Parent != null && Parent.Handle != IntPtr.Zero)
+                CreateHandle();
+        }
 
         public object GetVersions() { return "stand-in 1.0"; }
 
         public void setLayoutMode(string layoutMode) { }
 
-        /// <summary>"Fit" shows the whole page, "FitH" the page width.</summary>
+        /// <summary>"FitH" shows the page width (150%), any other view the whole page (100%).</summary>
         public void setView(string viewMode)
         {
-            ZoomPercent = viewMode == "FitH" ? 100 * Math.Max(Width, 1) / 600 : 100 * Math.Max(Height, 1) / 700;
+            ZoomPercent = viewMode == "FitH" ? 150 : 100;
         }
 
         public void setZoom(float percent) { ZoomPercent = (int)percent; }

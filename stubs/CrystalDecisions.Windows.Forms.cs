@@ -23,6 +23,14 @@ namespace CrystalDecisions.Windows.Forms
             Controls.Add(pageView);
         }
 
+        /// <summary>Creates the control's window, and so its form's, once it is placed on one.</summary>
+        protected override void OnParentChanged(System.EventArgs e)
+        {
+            base.OnParentChanged(e);
+            if (Parent != null && Parent.Handle != System.IntPtr.Zero)
+                CreateHandle();
+        }
+
         public int ActiveViewIndex { get; set; }
         public BorderStyle BorderStyle { get; set; }
         public bool DisplayGroupTree { get; set; }
@@ -40,15 +48,10 @@ namespace CrystalDecisions.Windows.Forms
             }
         }
 
-        /// <summary>1 fits the page width, 2 the whole page; other values are percentages.</summary>
+        /// <summary>1 fits the page width (150%), 2 the whole page (100%); other values are percentages.</summary>
         public void Zoom(int zoomLevel)
         {
-            if (zoomLevel == 1)
-                pageView.ZoomPercent = 100 * pageView.Width / 600;
-            else if (zoomLevel == 2)
-                pageView.ZoomPercent = 100 * pageView.Height / 700;
-            else
-                pageView.ZoomPercent = zoomLevel;
+            pageView.ZoomPercent = zoomLevel == 1 ? 150 : zoomLevel == 2 ? 100 : zoomLevel;
         }
 
         public void ShowFirstPage() { pageView.CurrentPage = 0; }

@@ -29,12 +29,12 @@ namespace ReportService.Tests
         }
 
         /// <summary>Waits for an open form titled title and runs action on it on its thread.</summary>
-        public static Form WaitFor(string title, Action<Form> action)
+        public static Form WaitFor(string title, Action<Form> action, Func<Form, bool> which = null)
         {
             for (int i = 0; i < 200; i++)
             {
                 Form form = null;
-                try { form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text == title); }
+                try { form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text == title && (which == null || which(f))); }
                 catch (InvalidOperationException) { }
                 if (form != null)
                 {

@@ -68,6 +68,10 @@ namespace ZENVIVEL.ReportService
                 WindowState = FormWindowState.Normal;
             BringToFront();
             Activate();
+            // A viewer whose window was made before it joined this window is activated only once
+            // it is shown again here; a PdfViewer loads its file on activation.
+            viewer.Hide();
+            viewer.Show();
             viewer.Activate();
             UpdateToolbar();
         }
