@@ -16,7 +16,7 @@ namespace ReportHost
 {
     static class Program
     {
-        const string Usage = "usage: ReportHost load|load-async|tables|unload CONFIG | export CONFIG DATA [OUTPUT] | preview CONFIG DATA";
+        const string Usage = "usage: ReportHost load|load-async|tables|unload CONFIG | export CONFIG DATA [OUTPUT] | preview CONFIG DATA | print CONFIG DATA [PRINTER] [COPIES]";
 
         [STAThread]
         static int Main(string[] args)
@@ -82,6 +82,9 @@ namespace ReportHost
                     service.PreviewReport(config, dataCopy);
                     PrintCounts(service);
                     closed.WaitOne();
+                    break;
+                case "print":
+                    service.PrintReport(config, Path.GetFullPath(args[2]), args.Length > 3 ? args[3] : null, args.Length > 4 ? short.Parse(args[4]) : (short)1);
                     break;
                 default:
                     Console.Error.WriteLine(Usage);

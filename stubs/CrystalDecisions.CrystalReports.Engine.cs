@@ -128,7 +128,10 @@ namespace CrystalDecisions.CrystalReports.Engine
             }
         }
 
-        /// <summary>Prints pages startPage to endPage (0 and 0: all) to PrintOptions.PrinterName.</summary>
+        /// <summary>
+        /// Prints pages startPage to endPage (0 and 0: all) to PrintOptions.PrinterName, on its paper,
+        /// orientation and margins.
+        /// </summary>
         public void PrintToPrinter(int nCopies, bool collated, int startPageN, int endPageN)
         {
             System.Drawing.Printing.PrinterSettings settings = new System.Drawing.Printing.PrinterSettings();
@@ -137,6 +140,8 @@ namespace CrystalDecisions.CrystalReports.Engine
             settings.Copies = (short)Math.Max(1, nCopies);
             settings.Collate = collated;
             settings.DefaultPageSettings.Landscape = PrintOptions.PaperOrientation == PaperOrientation.Landscape;
+            PageMargins margins = PrintOptions.PageMargins;
+            settings.DefaultPageSettings.Margins = new System.Drawing.Printing.Margins(margins.leftMargin * 100 / 1440, margins.rightMargin * 100 / 1440, margins.topMargin * 100 / 1440, margins.bottomMargin * 100 / 1440);
             string paperName = PrintOptions.PaperSize == PaperSize.PaperA4 ? "A4" : "Letter";
             foreach (System.Drawing.Printing.PaperSize paper in settings.PaperSizes)
             {

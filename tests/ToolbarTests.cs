@@ -12,7 +12,7 @@ namespace ReportService.Tests
 {
     public class ToolbarTests
     {
-        private static ToolStripItem Button(ReportViewerContainer container, string text)
+        internal static ToolStripItem Button(ReportViewerContainer container, string text)
         {
             ToolStrip toolStrip = container.Controls.OfType<ToolStrip>().Single();
             return toolStrip.Items.Cast<ToolStripItem>().Concat(toolStrip.Items.OfType<ToolStripDropDownButton>().SelectMany(zoom => zoom.DropDownItems.Cast<ToolStripItem>()))
