@@ -36,6 +36,8 @@ namespace ReportStubs
                 document.DefaultPageSettings = settings.DefaultPageSettings;
                 document.PrintPage += (sender, e) =>
                 {
+                    // Mono's printer graphics draws in points while the page bounds are in hundredths of an inch.
+                    e.Graphics.ScaleTransform(0.72f, 0.72f);
                     DrawPage(e.Graphics, pages[order[next] - 1], font, e.MarginBounds.Left, e.MarginBounds.Top);
                     next++;
                     e.HasMorePages = next < order.Count;

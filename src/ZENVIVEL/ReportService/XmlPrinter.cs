@@ -50,6 +50,9 @@ namespace ZENVIVEL.ReportService.Controls
                 document.PrintPage += (sender, e) =>
                 {
                     pageNumber++;
+                    // Mono's printer graphics draws in points while the page bounds are in hundredths of an inch.
+                    if (Type.GetType("Mono.Runtime") != null)
+                        e.Graphics.ScaleTransform(0.72f, 0.72f);
                     Rectangle bounds = e.MarginBounds;
                     float y = bounds.Top;
                     if (titleType == TitleTypeEnum.AllPage || pageNumber == 1)
