@@ -39,7 +39,7 @@ namespace ZENVIVEL.ReportService
 					}
 					
 					Process p = new Process();
-					p.StartInfo.FileName = szProgram;
+					p.StartInfo.FileName = szProgram.Trim('"');
 					p.StartInfo.Arguments = szParams.Replace("%1", szArgs);
 					try
 					{
