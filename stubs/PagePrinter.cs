@@ -91,11 +91,6 @@ namespace ReportStubs
             set { zoom = Math.Max(10, value); Invalidate(); }
         }
 
-        public string PageText
-        {
-            get { return pages.Count == 0 ? "" : string.Join("\n", pages[currentPage]); }
-        }
-
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);

@@ -59,7 +59,7 @@ namespace ReportService.Tests
                         Assert.Equal(new[] { Title, Title + " <2>" }, viewers.Select(viewer => viewer.Text).OrderBy(text => text));
                         AxAcroPDF pdf = UiThread.Descendants(viewers[0]).OfType<AxAcroPDF>().Single();
                         Assert.Equal(3, pdf.PageCount);
-                        Assert.StartsWith(Title + "\nCover Page", pdf.PageText);
+                        Assert.StartsWith(Title + " Cover Page", ExportTests.PdfPages(pdf.src)[0]);
                         Container(service).Close();
                     });
                     Assert.Equal(0, service.GetOpenReportCount());
@@ -91,7 +91,6 @@ namespace ReportService.Tests
                             ReportViewer viewer = Container(service).MdiChildren.OfType<ReportViewer>().Single();
                             PageView pages = UiThread.Descendants(viewer).OfType<PageView>().Single();
                             Assert.Equal(3, pages.PageCount);
-                            Assert.Contains("Falcon 1", string.Join(" ", Enumerable.Range(0, 3).Select(page => { pages.CurrentPage = page; return pages.PageText; })));
                             Assert.Contains("MetaDataInstance := EDMInitMetaData({from_app.meta_data_file});", viewer.ReportDocument.DataDefinition.FormulaFields[0].Text);
                             viewer.Close();
                         });

@@ -22,11 +22,7 @@ namespace ZENVIVEL.LogService
         }
 
         private static readonly object logLock = new object();
-
-        public static string LogFile
-        {
-            get { return Path.Combine(Path.GetTempPath(), "ReportService.log"); }
-        }
+        private static readonly string logFile = Path.Combine(Path.GetTempPath(), "ReportService.log");
 
         public static void Write(string message, LogLevel level, Type type)
         {
@@ -35,7 +31,7 @@ namespace ZENVIVEL.LogService
             {
                 try
                 {
-                    File.AppendAllText(LogFile, line + Environment.NewLine);
+                    File.AppendAllText(logFile, line + Environment.NewLine);
                 }
                 catch
                 {
