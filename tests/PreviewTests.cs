@@ -64,6 +64,9 @@ namespace ReportService.Tests
                     });
                     Assert.Equal(0, service.GetOpenReportCount());
                     Assert.Equal(50, service.GetAvailableReportCount());
+                    service.PreviewReport(sample.Config, sample.DataCopy());
+                    Assert.Equal(1, service.GetOpenReportCount());
+                    OnUi(host, () => Assert.True(Container(service).Visible));
                 });
                 Assert.True(closed);
                 Assert.False(File.Exists(data[0]) || File.Exists(data[1]));
