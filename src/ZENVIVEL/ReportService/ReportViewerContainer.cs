@@ -32,7 +32,7 @@ namespace ZENVIVEL.ReportService
             IsMdiContainer = true;
             Text = "Report Viewer";
             Icon = Resources.App;
-            Size = new Size(900, 700);
+            Size = new Size(1024, 720);
             tbbFirst = AddButton("First Page", (viewer) => viewer.ShowFirstPage());
             tbbPrev = AddButton("Previous Page", (viewer) => viewer.ShowPreviousPage());
             tbbNext = AddButton("Next Page", (viewer) => viewer.ShowNextPage());
