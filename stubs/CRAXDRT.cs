@@ -9,7 +9,7 @@ using System.Xml;
 
 namespace CRAXDRT
 {
-    public enum CRObjectKind { crFieldObject = 1, crTextObject = 2, crPictureObject = 5, crSubreportObject = 6 }
+    public enum CRObjectKind { crPictureObject = 5, crSubreportObject = 6 }
 
     public class OneBasedCollection<T>
     {

@@ -8,7 +8,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -314,12 +313,6 @@ namespace CrystalDecisions.CrystalReports.Engine
     public class PrintOptions
     {
         private PageMargins margins = new PageMargins { leftMargin = 720, topMargin = 720, rightMargin = 720, bottomMargin = 720 };
-
-        public PrintOptions()
-        {
-            PaperOrientation = PaperOrientation.Portrait;
-            PaperSize = PaperSize.PaperLetter;
-        }
 
         public PaperOrientation PaperOrientation { get; set; }
         public PaperSize PaperSize { get; set; }

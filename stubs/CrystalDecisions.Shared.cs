@@ -5,13 +5,13 @@
 namespace CrystalDecisions.Shared
 {
     public enum ExportFormatType { NoFormat, CrystalReport, RichText, WordForWindows, Excel, PortableDocFormat, TabSeperatedText }
-    public enum ExportDestinationType { NoDestination, DiskFile }
-    public enum AreaSectionKind { WholeReport, Detail }
+    public enum ExportDestinationType { DiskFile }
+    public enum AreaSectionKind { Detail }
     public enum OpenReportMethod { OpenReportByDefault, OpenReportByTempCopy }
-    public enum PaperOrientation { DefaultPaperOrientation, Portrait, Landscape }
-    public enum PaperSize { DefaultPaperSize, PaperLetter, PaperA4 }
-    public enum PrinterDuplex { Default, Simplex, Horizontal, Vertical }
-    public enum ReportObjectKind { TextObject, FieldObject, PictureObject, SubreportObject }
+    public enum PaperOrientation { Portrait, Landscape }
+    public enum PaperSize { PaperLetter, PaperA4 }
+    public enum PrinterDuplex { Default }
+    public enum ReportObjectKind { PictureObject, SubreportObject }
 
     public class ExportOptions
     {
