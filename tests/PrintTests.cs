@@ -14,7 +14,7 @@ namespace ReportService.Tests
 {
     public class PrintTests
     {
-        private static readonly string PrintedFolder = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "PDF");
+        private static readonly string PrintedFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
 
         /// <summary>Waits for count new PDFs from the cups-pdf printer and answers their pages' text.</summary>
         internal static string[][] Printed(string[] before, int count, int tenths = 300)
