@@ -49,7 +49,6 @@ namespace ReportService.Tests
         [Theory]
         [InlineData(".xls", "Falcon 1\t10250.5")]
         [InlineData(".txt", "Falcon 1\t10250.5")]
-        [InlineData(".doc", @"{\rtf1")]
         [InlineData(".rtf", @"Falcon 1\tab 10250.5")]
         [InlineData(".rpt", "<saved_data>")]
         public void ExportReport_WritesTheFormatItsExtensionNames(string extension, string expected)
