@@ -66,26 +66,39 @@ namespace ReportService.Tests
             Assert.Empty(Calls(1, 10));
         }
 
-        [Fact]
-        public void EmailButton_SendsTheReportAsAPdf()
+        [Theory]
+        [InlineData("PDF")]
+        [InlineData("CR")]
+        public void EmailButton_SendsTheReportAsAPdfThatOutlivesTheViewer(string viewerType)
         {
             RegisterMailClient("\"" + MailClient + "\" %1");
-            PreviewTests.UseViewerType("PDF");
-            using (SampleSet sample = new SampleSet())
-            using (Form host = new Form())
-            using (ReportServiceImp service = new ReportServiceImp())
+            PreviewTests.UseViewerType(viewerType);
+            try
             {
-                service.SetForm(host);
-                UiThread.Run(host, () =>
+                using (SampleSet sample = new SampleSet())
+                using (Form host = new Form())
+                using (ReportServiceImp service = new ReportServiceImp())
                 {
-                    service.PreviewReport(sample.Config, sample.DataCopy());
-                    PreviewTests.OnUi(host, () => ToolbarTests.Button(PreviewTests.Container(service), "E-mail").PerformClick());
-                    PreviewTests.OnUi(host, () => PreviewTests.Container(service).Close());
-                });
+                    service.SetForm(host);
+                    UiThread.Run(host, () =>
+                    {
+                        service.PreviewReport(sample.Config, sample.DataCopy());
+                        PreviewTests.OnUi(host, () => ToolbarTests.Button(PreviewTests.Container(service), "E-mail").PerformClick());
+                        PreviewTests.OnUi(host, () => PreviewTests.Container(service).Close());
+                    });
+                }
+            }
+            finally
+            {
+                PreviewTests.UseViewerType("PDF");
             }
             string call = Calls(1).Single();
-            string pdf = Path.Combine(Path.GetTempPath(), "AFE vs Actual Cumulative Report.pdf");
-            Assert.Equal("[mailto:?attachment=" + string.Join("][", pdf.Split(' ')) + "?subject=AFE vs Actual Cumulative Report&body=]", call);
+            const string end = "?subject=AFE vs Actual Cumulative Report&body=]";
+            Assert.StartsWith("[mailto:?attachment=", call);
+            Assert.EndsWith(end, call);
+            string pdf = call.Substring(20, call.Length - 20 - end.Length).Replace("][", " ");
+            Assert.Equal("AFE vs Actual Cumulative Report.pdf", Path.GetFileName(pdf));
+            Assert.Equal(Path.GetTempPath().TrimEnd('/'), Path.GetDirectoryName(Path.GetDirectoryName(pdf)));
             Assert.StartsWith("AFE vs Actual Cumulative Report Cover Page", ExportTests.PdfPages(pdf)[0]);
         }
 

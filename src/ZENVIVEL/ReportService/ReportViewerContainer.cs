@@ -176,7 +176,9 @@ namespace ZENVIVEL.ReportService
 
         private void Email(ViewerForm viewer)
         {
-            string pdfFile = Path.Combine(Path.GetTempPath(), viewer.Text.Replace('<', '_').Replace('>', '_') + ".pdf");
+            // A folder of its own, so that the attachment is never the PDF a viewer shows and deletes.
+            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            string pdfFile = Path.Combine(folder, viewer.Text.Replace('<', '_').Replace('>', '_') + ".pdf");
             if (viewer.SaveToDisk(ExportFormatType.PortableDocFormat, pdfFile))
                 new EmailManager().SendWithAttachment("", viewer.ReportTitle, "", pdfFile);
         }
