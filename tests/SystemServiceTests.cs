@@ -93,10 +93,10 @@ namespace ReportService.Tests
                 PreviewTests.UseViewerType("PDF");
             }
             string call = Calls(1).Single();
-            const string end = "?subject=AFE vs Actual Cumulative Report&body=]";
-            Assert.StartsWith("[mailto:?attachment=", call);
+            const string start = "[mailto:?attachment=", end = "?subject=AFE vs Actual Cumulative Report&body=]";
+            Assert.StartsWith(start, call);
             Assert.EndsWith(end, call);
-            string pdf = call.Substring(20, call.Length - 20 - end.Length).Replace("][", " ");
+            string pdf = call.Substring(start.Length, call.Length - start.Length - end.Length).Replace("][", " ");
             Assert.Equal("AFE vs Actual Cumulative Report.pdf", Path.GetFileName(pdf));
             Assert.Equal(Path.GetTempPath().TrimEnd('/'), Path.GetDirectoryName(Path.GetDirectoryName(pdf)));
             Assert.StartsWith("AFE vs Actual Cumulative Report Cover Page", ExportTests.PdfPages(pdf)[0]);
