@@ -69,13 +69,14 @@ namespace ReportService.Tests
         [Fact]
         public void Export_LeavesTheCompassPlotAtThePathInItsRow()
         {
+            EdmConnectionInfo.SetConnectionString("EDM_TEST", "tester", "it's secret");
             XmlElement row = ExportRows("COMPASS_PLOT").Single();
 
             string plot = row.GetAttribute("plot");
             Assert.StartsWith(Path.Combine(Path.GetTempPath(), "compass_plot_"), plot);
             using (Image image = Image.FromFile(plot))
                 Assert.True(image.Width > 0);
-            Assert.Equal("compass /dsn EDM_TEST /uid tester /pwd secret /units 2 /data company=POL1;project=PRJ1;site=SITE1;well=W-100;wellbore=WB-101;design=SC1" +
+            Assert.Equal("compass /dsn EDM_TEST /uid tester /pwd it's secret /units 2 /data company=POL1;project=PRJ1;site=SITE1;well=W-100;wellbore=WB-101;design=SC1" +
                 " /plot wpc=" + InstallFolder + @"Common Files\Templates\Compass\Standard.wpc;output=" + plot + ";quality=high", Calls("compass").Single());
             File.Delete(plot);
         }

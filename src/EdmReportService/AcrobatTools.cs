@@ -158,6 +158,7 @@ namespace EdmReportService
                 if (!xerProc.HasExited) {
 				   	xerProc.Kill();
                 }
+                xerProc.Dispose();
             }
         }
     }

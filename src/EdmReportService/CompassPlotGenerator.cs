@@ -118,6 +118,14 @@ namespace EdmReportService
                 ref STARTUPINFO lpStartupInfo,
                 out PROCESS_INFORMATION lpProcessInformation);
 
+        private static string StripQuotes(string value)
+        {
+            if (value == null)
+                return null;
+
+            return value.Replace("\"", "");
+        }
+
         public void ProcessJob(MultiCompassJob job)
         {
             lock (this)
@@ -141,25 +149,25 @@ namespace EdmReportService
 
                 string commandarguments = "";
 
-                commandarguments += " /dsn \"" + job.Dsn + "\"";
-                commandarguments += " /uid " + job.User;
-                commandarguments += " /pwd " + job.Password;
-                commandarguments += " /units " + job.SystemId;
+                commandarguments += " /dsn \"" + StripQuotes(job.Dsn) + "\"";
+                commandarguments += " /uid \"" + StripQuotes(job.User) + "\"";
+                commandarguments += " /pwd \"" + StripQuotes(job.Password) + "\"";
+                commandarguments += " /units \"" + StripQuotes(job.SystemId) + "\"";
 
                 //append data
                 commandarguments += " /data ";
-                commandarguments += "company=" + job.PolicyId + ";";
-                commandarguments += "project=" + job.ProjectId + ";";
-                commandarguments += "site=" + job.SiteId + ";";
-                commandarguments += "well=" + job.WellId + ";";
-                commandarguments += "wellbore=" + job.WellboreId + ";";
-                commandarguments += "design=" + job.ScenarioId;
+                commandarguments += "company=\"" + StripQuotes(job.PolicyId) + "\";";
+                commandarguments += "project=\"" + StripQuotes(job.ProjectId) + "\";";
+                commandarguments += "site=\"" + StripQuotes(job.SiteId) + "\";";
+                commandarguments += "well=\"" + StripQuotes(job.WellId) + "\";";
+                commandarguments += "wellbore=\"" + StripQuotes(job.WellboreId) + "\";";
+                commandarguments += "design=\"" + StripQuotes(job.ScenarioId) + "\"";
 
                 //append plot
                 commandarguments += " /plot ";
-                commandarguments += "wpc=\"" + job.template + "\";";
-                commandarguments += "output=\"" + job.OutputImageFile + "\";";
-                commandarguments += "quality=" + job.quality;
+                commandarguments += "wpc=\"" + StripQuotes(job.template) + "\";";
+                commandarguments += "output=\"" + StripQuotes(job.OutputImageFile) + "\";";
+                commandarguments += "quality=\"" + StripQuotes(job.quality) + "\"";
 
                 ProcessStartInfo startinfo = new ProcessStartInfo(commandline, commandarguments);
                 startinfo.UseShellExecute = false;
@@ -173,6 +181,7 @@ namespace EdmReportService
                 {
                     compfwprocess.Kill();
                 }
+                compfwprocess.Dispose();
             }
         }
     }

@@ -194,6 +194,7 @@ namespace EdmReportService
                     {
                         process.Kill();
                     }
+                    process.Dispose();
                 }
                 catch (Exception ex)
                 {
@@ -313,6 +314,7 @@ namespace EdmReportService
 
                     bRet = true;
                 }
+                rkEDT.Close();
             }
 
             return bRet;
