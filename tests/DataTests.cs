@@ -32,6 +32,7 @@ namespace ReportService.Tests
                 Assert.Contains("total_depth", File.ReadAllText(metaFile));
                 byte[] logo = (byte[])set.Tables["CDDM_LOGOS"].Rows[0]["left_logo"];
                 Assert.Equal(0x89, logo[0]);
+                new FileStream(set.Tables["from_app"].Rows[0]["left_logo"].ToString(), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
                 Assert.False(set.Tables["well"].Columns.Contains("operator_notes"));
                 Assert.Null(set.Tables["rig"]);
 

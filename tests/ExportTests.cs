@@ -125,6 +125,20 @@ namespace ReportService.Tests
         }
 
         [Fact]
+        public void ExportReport_KeepsAPdfThatHasNoContentsPage()
+        {
+            using (SampleSet sample = new SampleSet())
+            {
+                File.WriteAllText(sample.ReportFile, File.ReadAllText(sample.ReportFile).Replace("TABLE OF CONTENTS", "CONTENTS"));
+
+                string[] pages = PdfPages(Export(sample, ".pdf"));
+
+                Assert.Equal(3, pages.Length);
+                Assert.StartsWith("CONTENTS", pages[2]);
+            }
+        }
+
+        [Fact]
         public void NeedMoveContentPage_PrefersTheRegistryKeyOfTheReportFolder()
         {
             using (SampleSet sample = new SampleSet())

@@ -15,6 +15,7 @@ namespace ReportService.Tests
                 TableFilter filter = new TableFilter(sample.ReportFile, sample.TablesFile);
                 Assert.True(filter.Load(false));
                 Assert.Contains("rig_name", File.ReadAllText(sample.TablesFile));
+                Assert.Contains("<column name=\"rig_name\" />", filter.XmlData);
 
                 File.Delete(sample.TablesFile);
                 Assert.True(filter.Load(true));
@@ -50,6 +51,14 @@ namespace ReportService.Tests
                 Assert.DoesNotContain("\"cost\"", xsd);
                 Assert.Contains("\"meta_data\"", xsd);
                 Assert.Contains("\"from_app\"", xsd);
+
+                string nested = Path.Combine(sample.Folder, "Nested.xsd"), nestedSchema = Path.Combine(sample.Folder, "NestedFiltered.xsd");
+                File.WriteAllText(nested, "<xs:schema xmlns:xs=\"http://www.w3.org/2001/XMLSchema\"><xs:element name=\"data\"><xs:complexType><xs:choice><xs:element name=\"well\">" +
+                    "<xs:complexType><xs:choice><xs:element name=\"well_name\" /><xs:element name=\"total_depth\" /></xs:choice></xs:complexType></xs:element></xs:choice></xs:complexType></xs:element></xs:schema>");
+                Assert.True(new ReportSchema(nestedSchema).Create(nested, filter));
+                xsd = File.ReadAllText(nestedSchema);
+                Assert.Contains("\"well_name\"", xsd);
+                Assert.DoesNotContain("\"total_depth\"", xsd);
             }
         }
 

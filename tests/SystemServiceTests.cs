@@ -45,7 +45,9 @@ namespace ReportService.Tests
         }
 
         [Theory]
-        [InlineData("\"{0}\" %1", "[mailto:ops@example.com?attachment=/tmp/report.pdf?subject=Well report&body=See attached]")]
+        [InlineData("\"{0}\" %1", "[mailto:ops@example.com?attachment=/tmp/report.pdf&subject=Well report&body=See attached]")]
+        [InlineData("{0} %1", "[mailto:ops@example.com?attachment=/tmp/report.pdf&subject=Well report&body=See attached]")]
+        [InlineData("\"{0}\"", "[]")]
         [InlineData("\"{0}\" -n -c IPM.Note /m %1", "[/a][/tmp/my report.pdf]")]
         public void SendWithAttachment_StartsTheDefaultMailProgram(string command, string expected)
         {
@@ -60,9 +62,9 @@ namespace ReportService.Tests
         [Fact]
         public void SendWithAttachment_StartsNothingWithoutAProgramPath()
         {
-            Assert.True(new EmailManager().SendWithAttachment("a@b", "s", "b", "/tmp/f.pdf"));
+            Assert.False(new EmailManager().SendWithAttachment("a@b", "s", "b", "/tmp/f.pdf"));
             RegisterMailClient("mailer %1");
-            Assert.True(new EmailManager().SendWithAttachment("a@b", "s", "b", "/tmp/f.pdf"));
+            Assert.False(new EmailManager().SendWithAttachment("a@b", "s", "b", "/tmp/f.pdf"));
             Assert.Empty(Calls(1, 10));
         }
 
@@ -93,7 +95,7 @@ namespace ReportService.Tests
                 PreviewTests.UseViewerType("PDF");
             }
             string call = Calls(1).Single();
-            const string start = "[mailto:?attachment=", end = "?subject=AFE vs Actual Cumulative Report&body=]";
+            const string start = "[mailto:?attachment=", end = "&subject=AFE vs Actual Cumulative Report&body=]";
             Assert.StartsWith(start, call);
             Assert.EndsWith(end, call);
             string pdf = call.Substring(start.Length, call.Length - start.Length - end.Length).Replace("][", " ");

@@ -53,18 +53,25 @@ namespace ReportService.Tests
         {
             WithTextBox(box =>
             {
-                box.OpenXMLFile(Write(".xml", "<wells name=\"n\"><well depth=\"1\"><note>a\tb</note></well></wells>"));
+                box.OpenXMLFile(Write(".xml", "<wells name=\"n\"><well depth=\"1\"><note>a\tb \u00e9</note></well></wells>"));
 
-                Assert.Equal(new[] { "<?xml version=\"1.0\" encoding=\"utf-8\"?>", "<wells>", "    <well depth=\"1\">", "        <note>a    b</note>", "    </well>", "</wells>" },
+                Assert.Equal(new[] { "<?xml version=\"1.0\" encoding=\"utf-8\"?>", "<wells name=\"n\">", "    <well depth=\"1\">", "        <note>a    b \u00e9</note>", "    </well>", "</wells>" },
                     box.GetXmlText().Split('\n'));
+                Assert.DoesNotContain('\0', File.ReadAllText(box.XmlFile));
 
                 Find<NumericUpDown>(box, null).Value = 2;
                 Find<Button>(box, "btnGoto").PerformClick();
 
                 Assert.Equal("  <well depth=\"1\">", box.GetXmlText().Split('\n')[2]);
-                Assert.Equal("    <note>a    b</note>", File.ReadAllLines(box.XmlFile)[3]);
+                Assert.Equal("    <note>a    b \u00e9</note>", File.ReadAllLines(box.XmlFile)[3]);
+                Assert.DoesNotContain('\0', File.ReadAllText(box.XmlFile));
                 Assert.True(box.DeletePrettyXMLFile(box.XmlFile));
                 Assert.False(File.Exists(box.XmlFile));
+
+                Find<NumericUpDown>(box, null).Value = 0;
+                box.OpenXMLFile(Write(".xml", "<wells><note>a\tb</note></wells>"));
+
+                Assert.Equal(new[] { "<note>ab</note>", "</wells>" }, box.GetXmlText().Split('\n').Skip(2));
             });
         }
 
@@ -76,7 +83,7 @@ namespace ReportService.Tests
                 box.OpenXMLFile(Write(".xml", "<wells><well depth=\"1\" /><well depth=\"2\" /></wells>"));
                 RichTextBox text = Find<RichTextBox>(box, null);
 
-                Assert.Equal(56, box.Goto(3, 11));
+                Assert.Equal(57, box.Goto(3, 11));
                 Assert.Equal("depth=\"1\"", text.SelectedText);
                 box.Goto(4, 6);
                 Assert.Equal("well depth=\"2\" /", text.SelectedText);
@@ -88,36 +95,30 @@ namespace ReportService.Tests
         [Fact]
         public void XmlTextBox_SavesAsXmlOrRtfAndSearchesOn()
         {
-            using (Form form = new Form())
+            string xmlOut = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xml");
+            string rtfOut = Path.ChangeExtension(xmlOut, ".rtf");
+            string note = new string('\u4e95', 300);
+            WithTextBox(box =>
             {
-                XmlTextBox box = new XmlTextBox();
-                form.Controls.Add(box);
-                string xmlOut = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xml");
-                string rtfOut = Path.ChangeExtension(xmlOut, ".rtf");
-                form.Shown += (sender, e) =>
+                box.OpenXMLFile(Write(".xml", "<wells><well depth=\"1\" /><well depth=\"2\" /><note>" + note + "</note></wells>"));
+                Find<NumericUpDown>(box, null).Value = 2;
+                RichTextBox text = Find<RichTextBox>(box, null);
+                Find<TextBox>(box, "SearchTxtBox").Text = "well depth";
+                Find<Button>(box, "btnSearch").PerformClick();
+                int first = text.SelectionStart;
+                Find<Button>(box, "btnSearch").PerformClick();
+                Assert.Equal(text.Text.IndexOf("well depth", first + 1), text.SelectionStart);
+                Assert.Equal("well depth", text.SelectedText);
+
+                foreach (string output in new[] { xmlOut, rtfOut })
                 {
-                    box.OpenXMLFile(Write(".xml", "<wells><well depth=\"1\" /><well depth=\"2\" /></wells>"));
-                    Find<NumericUpDown>(box, null).Value = 2;
-                    RichTextBox text = Find<RichTextBox>(box, null);
-                    Find<TextBox>(box, "SearchTxtBox").Text = "well depth";
-                    Find<Button>(box, "btnSearch").PerformClick();
-                    int first = text.SelectionStart;
-                    Find<Button>(box, "btnSearch").PerformClick();
-                    Assert.Equal(text.Text.IndexOf("well depth", first + 1), text.SelectionStart);
-                    Assert.Equal("well depth", text.SelectedText);
+                    new Thread(() => UiThread.FillFileDialog("Save As", output)).Start();
+                    Find<Button>(box, "btn_Save").PerformClick();
+                }
+            });
 
-                    foreach (string output in new[] { xmlOut, rtfOut })
-                    {
-                        new Thread(() => UiThread.FillFileDialog("Save As", output)).Start();
-                        Find<Button>(box, "btn_Save").PerformClick();
-                    }
-                    form.Close();
-                };
-                Application.Run(form);
-
-                Assert.Equal("  <well depth=\"1\" />", File.ReadAllLines(xmlOut)[2]);
-                Assert.StartsWith(@"{\rtf", File.ReadAllText(rtfOut));
-            }
+            Assert.Equal(new[] { "  <well depth=\"1\" />", "  <well depth=\"2\" />", "  <note>" + note + "</note>" }, File.ReadAllLines(xmlOut).Skip(2).Take(3));
+            Assert.StartsWith(@"{\rtf", File.ReadAllText(rtfOut));
         }
 
         [Fact]
@@ -152,6 +153,8 @@ namespace ReportService.Tests
                 {
                     form.XSDFile = Write(".xsd", Schema);
                     form.XmlFile = Write(".xml", "<wells>" + string.Concat(Enumerable.Range(1, 20).Select(i => "<well depth=\"x" + i + "\" />")) + "</wells>");
+                    new Thread(() => UiThread.WaitFor("Open Schema File", dialog => UiThread.Descendants(dialog).OfType<Button>().First(b => b.Text == "Cancel").PerformClick())).Start();
+                    Find<Button>(form, "btnOpenXSD").PerformClick();
                     form.ValidateXMLFile();
                     ListView list = Find<ListView>(form, null);
                     RichTextBox text = Find<RichTextBox>(form, null);
@@ -167,6 +170,18 @@ namespace ReportService.Tests
                 };
                 Application.Run(form);
             }
+        }
+
+        [Fact]
+        public void XmlValidation_LetsGoOfBothFilesEvenWhenTheXmlIsBroken()
+        {
+            string xsd = Write(".xsd", Schema), good = Write(".xml", "<wells><well depth=\"x\" /></wells>"), broken = Write(".xml", "<wells><well>");
+
+            new XmlValidation().Validate(good, xsd);
+            Assert.ThrowsAny<System.Xml.XmlException>(() => new XmlValidation().Validate(broken, xsd));
+
+            foreach (string file in new[] { xsd, good, broken })
+                new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
     }
 }

@@ -19,16 +19,18 @@ namespace ZENVIVEL.ReportService
 
 			if(szClient != null)
 			{
-				string szArgs= "mailto:" + strAddress + "?attachment=\"" + strFile + "\"?subject=" + strSubject + "&body=" + strBody;
+				string szArgs= "mailto:" + strAddress + "?attachment=\"" + strFile + "\"&subject=" + strSubject + "&body=" + strBody;
 				int index = szClient.ToLower().IndexOf(".exe", 0, szClient.Length);
 				if(index != -1)
 				{
-					// Adding 5 also takes the closing quote. For "C:\m.exe" -a %1 (path quoted),
-					// ".exe" is at 5, so the program is the quoted path up to 10, and the
+					// The program ends after ".exe" and its closing quote, if any. For "C:\m.exe" -a %1
+					// (path quoted), ".exe" is at 5, so the program is the quoted path up to 10, and the
 					// parameters start at 11 after the space.
-					index+=5;
+					index+=4;
+					if(index < szClient.Length && szClient[index] == '"')
+						index++;
 					string szProgram = szClient.Substring(0,index);
-					string szParams = "\"" + szClient.Substring(index+1,szClient.Length-index-1) + "\"";
+					string szParams = "\"" + szClient.Substring(Math.Min(index+1,szClient.Length)) + "\"";
 
 					//is this the case with outlook express?
 					if( szParams.IndexOf("-c IPM.Note /m", 0,  szParams.Length) != -1)
@@ -44,6 +46,8 @@ namespace ZENVIVEL.ReportService
 					try
 					{
 						p.Start();
+						p.Dispose();
+						return true;
 					}
 					catch(Exception e)
 					{
@@ -51,7 +55,7 @@ namespace ZENVIVEL.ReportService
 					}
 				}
 			}
-			return true;
+			return false;
 		}
 
 		private string GetDefaultEmailClient()
@@ -62,11 +66,15 @@ namespace ZENVIVEL.ReportService
 			if(key != null)
 			{
 				string szClient = (string) key.GetValue("");
+				key.Close();
 				// Clients\Mail's default value names the default client, and that client's mailto
 				// open command is read next.
 				key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Clients\Mail\" + szClient + @"\Protocols\mailto\shell\open\command\");
 				if(key != null)
+				{
 					szResult = (string) key.GetValue("");
+					key.Close();
+				}
 			}
 
 			return szResult;

@@ -406,6 +406,7 @@ namespace ZENVIVEL.ReportService
                 if (!File.Exists(reportSchema.SchemaFile))
                 {
                     Logger.Write("Can not generate the report.", Logger.LogLevel.ERROR, GetType());
+                    return false;
                 }
                 else
                 {
@@ -416,7 +417,7 @@ namespace ZENVIVEL.ReportService
                         Logger.Write("Exception in reportDocument.IsLoaded:" + exp.Message, Logger.LogLevel.ERROR, GetType());
                         if (reportDocument != null) {
                             try {
-                                reportDocument.Close();
+                                FreeReportDocument(reportDocument);
                             } catch (Exception e2) { Logger.Write("reportDocument close:" + e2.StackTrace, Logger.LogLevel.DEBUG, GetType()); }
                         }
                         InternalLoadReportDocument();

@@ -132,6 +132,7 @@ namespace ZENVIVEL.ReportService
                 XmlNodeList appList = xmlDoc.SelectNodes("/config_file/applications/app");
                 if (appList != null)
                 {
+                    applications.Clear();
                     foreach (XmlNode app in appList)
                     {
                         if (!string.IsNullOrEmpty(app.InnerText))
@@ -144,13 +145,13 @@ namespace ZENVIVEL.ReportService
                 XmlNode title = xmlDoc.SelectSingleNode("/config_file/settings/title");
                 if (title != null)
                 {
-                    reportTitle = title.InnerXml;
+                    reportTitle = title.InnerText;
                 }
 
                 XmlNode rptFile = xmlDoc.SelectSingleNode("/config_file/settings/main_report");
                 if (rptFile != null)
                 {
-                    string directoryPath = rptFile.InnerXml;
+                    string directoryPath = rptFile.InnerText;
                     if (!string.IsNullOrEmpty(directoryPath))
                     {
                         string path = Path.GetDirectoryName(this.fileName);
@@ -161,7 +162,7 @@ namespace ZENVIVEL.ReportService
                 XmlNode descrNode = xmlDoc.SelectSingleNode("/config_file/settings/description");
                 if (descrNode != null)
                 {
-                    description = descrNode.InnerXml;
+                    description = descrNode.InnerText;
                 }
 
                 XmlNode conNode = xmlDoc.SelectSingleNode("/config_file/settings/schema_file");

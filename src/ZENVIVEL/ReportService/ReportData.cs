@@ -202,7 +202,7 @@ namespace ZENVIVEL.ReportService
 
             // from_app table has image Name?
             DataTable tableFromApp = dataSet.Tables[FromAppTableName];
-            if (!tableFromApp.Columns.Contains(imageName))
+            if (tableFromApp == null || tableFromApp.Rows.Count == 0 || !tableFromApp.Columns.Contains(imageName))
             {
                 return -2;
             }
@@ -608,6 +608,7 @@ namespace ZENVIVEL.ReportService
                         myBitMap.Save(strRead, type);
                         myBitMap.Dispose();
                         myBitMap = null;
+                        imageFileStream.Close();
 
                         //After operation,change file into byte stream
                         imageByteStream = new byte[strRead.Length];
@@ -621,6 +622,7 @@ namespace ZENVIVEL.ReportService
                 }
                 catch
                 {
+                    imageFileStream.Close();
                     imageFileStream = null;
                     return false;
                 }
@@ -855,7 +857,7 @@ namespace ZENVIVEL.ReportService
                 compassJob.template = drow["template"].ToString();
                 compassJob.quality = drow["quality"].ToString();
 
-                Random rdm = new Random();
+                Random rdm = new Random(Guid.NewGuid().GetHashCode());
                 String baseName = System.IO.Path.GetTempPath() +
                                  "compass_plot_" + rdm.Next().ToString() + "_";
                 String imageFileExtension = ".png";
@@ -906,7 +908,7 @@ namespace ZENVIVEL.ReportService
                 wallJob.ActiveDate = activeDate;
                 wallJob.template = drow["template"].ToString();
 
-                Random rdm = new Random();
+                Random rdm = new Random(Guid.NewGuid().GetHashCode());
                 String baseName = System.IO.Path.GetTempPath() +
                                  "wall_plot_" + rdm.Next().ToString() + "_";
                 String imageFileExtension = ".png";

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Xml;
 using ZENVIVEL.LogService;
 using System.IO;
@@ -97,7 +98,7 @@ namespace ZENVIVEL.ReportService
 
 			Logger.Write("nodeList.Size is " + topFolders.Count, Logger.LogLevel.DEBUG, GetType());
 
-			foreach (XmlNode node in topFolders)
+			foreach (XmlNode node in topFolders.Cast<XmlNode>().ToList())
 			{
 				string tableName = ((XmlElement)node).GetAttribute("name");
 				if (tableName == "meta_data" || tableName == "report_labels")
@@ -122,7 +123,10 @@ namespace ZENVIVEL.ReportService
 					{
 						try
 						{
-							XmlNodeList dataFields = node.FirstChild.ChildNodes;
+							XmlNode fieldsNode = node.FirstChild;
+							if (fieldsNode.FirstChild is XmlElement && fieldsNode.FirstChild.Attributes["name"] == null)
+								fieldsNode = fieldsNode.FirstChild;
+							XmlNodeList dataFields = fieldsNode.ChildNodes;
 
 							for (int i = 0, total = dataFields.Count; i < total; i++)
 							{

@@ -300,7 +300,8 @@ namespace ZENVIVEL.ReportService
                 report.ReportDataFile = dataFile;
                 report.Export(outputFile);
                 report.ClearReportDataSet();
-                AddReport(configFile, report);
+                if (!AddReport(configFile, report))
+                    report.Dispose();
                 ZENVIVEL.LogService.Logger.Write("ExportReport ends (without preload)", Logger.LogLevel.DEBUG, this.GetType());
             }
         }
@@ -331,7 +332,8 @@ namespace ZENVIVEL.ReportService
                 report.ReportDataFile = dataFile;
                 Print(report.ReportDocument, printer, copies);
                 report.ClearReportDataSet();
-                AddReport(configFile, report);
+                if (!AddReport(configFile, report))
+                    report.Dispose();
                 Logger.Write("PrintReport ends (without preload)", Logger.LogLevel.DEBUG, this.GetType());
             }
         }
@@ -747,6 +749,7 @@ namespace ZENVIVEL.ReportService
                 {
                     Logger.Write(e.Message, Logger.LogLevel.ERROR, this.GetType());
                     MessageBox.Show(e.Message);
+                    result = DialogResult.Cancel;
                 }
 
             }

@@ -143,7 +143,8 @@ namespace ZENVIVEL.ReportService
                 }
                 else
                 {
-                    return GetIndex(contentKey);
+                    using (contentKey)
+                        return GetIndex(contentKey);
                 }
             }
             catch (Exception e)
@@ -164,7 +165,8 @@ namespace ZENVIVEL.ReportService
                 Logger.Write("contentKey is null in NeedMoveContentPage method.", Logger.LogLevel.Debug, typeof(ReportUtility));
                 return 2;
             }
-            return GetIndex(contentKey);
+            using (contentKey)
+                return GetIndex(contentKey);
         }
 
         private static int GetIndex(RegistryKey contentKey)
@@ -357,13 +359,17 @@ namespace ZENVIVEL.ReportService
                     }
                     else
                     {
+                        File.Move(path, originalPDFPath);
                         arg.ReturnValue = false;
 
                         return;
                     }
                     if (File.Exists(path))//判断屏蔽不抛出异常
                     {
-                        File.Delete(path);
+                        if (File.Exists(originalPDFPath))
+                            File.Delete(path);
+                        else
+                            File.Move(path, originalPDFPath);
                     }
                 }
                 catch (Exception ex)
@@ -430,6 +436,7 @@ namespace ZENVIVEL.ReportService
                             text.Append(ts.GetText(j).ToUpper()); // page words is not column
                             if (text.ToString().Contains("TABLE OF CONTENTS"))
                             {
+                                ts.Destroy();
                                 return i;
                             }
                         }

@@ -52,7 +52,7 @@ namespace ZENVIVEL.ReportService
             get 
             {
                 if (xmlDocumentTablesColumns != null)
-                    return xmlDocumentTablesColumns.InnerText;
+                    return xmlDocumentTablesColumns.OuterXml;
                 else
                     return "";
             }

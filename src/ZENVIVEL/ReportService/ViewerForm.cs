@@ -87,6 +87,8 @@ namespace ZENVIVEL.ReportService
 						//Do Nothing
 					}
 				}
+				else
+					dataFile.Dispose();
 			}
 			base.OnClosed (e);
 		}

@@ -121,7 +121,7 @@ namespace ZENVIVEL.ReportService.Controls
 					// declaration in the text matching the bytes written.
 					FileStream fs = new FileStream(saveFileDialog.FileName,FileMode.Create);
 					//create buffer to save xml file
-					Byte[] buffer = new Byte[MyrichTextBox.Text.Length * 2];
+					Byte[] buffer = new Byte[MyrichTextBox.Text.Length * 3];
 					//replace utf-16 to utf-8
 					string strTmp = MyrichTextBox.Text.Replace("utf-16","utf-8");
 					UTF8Encoding utf8 = new UTF8Encoding();
@@ -373,12 +373,13 @@ namespace ZENVIVEL.ReportService.Controls
         public bool PrettyPrintXML(string argFilePath, ref XmlTextWriter argTextWriter,Encoding encoding)
         {
             bool Result = false;
+            XmlTextReader tr = null;
             try
             {
                 // With XmlResolver set to null, the reader does not fetch external resources such
                 // as a referenced DTD. MoveToContent skips the declaration, comments and
                 // whitespace to reach the root element.
-                XmlTextReader tr = new XmlTextReader(argFilePath);
+                tr = new XmlTextReader(argFilePath);
                 tr.XmlResolver = null;
                 tr.MoveToContent();
                 // Dropping the source's whitespace nodes leaves the writer's own indentation as
@@ -391,10 +392,11 @@ namespace ZENVIVEL.ReportService.Controls
                 argTextWriter.Indentation=_nTabSpaces;
 
                 argTextWriter.WriteStartDocument();
-                // Only the root's local name is written here. The reader then steps past the root
-                // start tag, and WriteNode copies each following node up to the root's end tag,
-                // which closes this element.
-                argTextWriter.WriteStartElement(tr.LocalName);
+                // The root's name, namespace and attributes are written here. The reader then steps
+                // past the root start tag, and WriteNode copies each following node up to the root's
+                // end tag, which closes this element.
+                argTextWriter.WriteStartElement(tr.Prefix, tr.LocalName, tr.NamespaceURI);
+                argTextWriter.WriteAttributes(tr, false);
                 fs.Seek(0, SeekOrigin.Begin);
 
                 tr.MoveToContent();
@@ -413,8 +415,8 @@ namespace ZENVIVEL.ReportService.Controls
                 byte[] xodata = new byte[fs.Length];
                 xodata = fs.GetBuffer();
                 
-                // ndata is sized at twice the output length to hold the copy with tabs expanded.
-                byte[] ndata = new byte[fs.Length * 2];
+                // ndata is sized to hold the copy even if every byte is a tab to expand.
+                byte[] ndata = new byte[fs.Length * Math.Max(_nTabSpaces, 1)];
 
 
                 //      \t and \r\n If required can be added to this code.
@@ -442,17 +444,19 @@ namespace ZENVIVEL.ReportService.Controls
                     }
                     kn = kn + 1;
                 }
-                // The expanded bytes overwrite the stream from its start, and the position is
-                // reset to 0 so callers read the result from the beginning through
-                // argTextWriter.BaseStream.
+                // The expanded bytes overwrite the stream from its start, the stream is cut to
+                // their length, and the position is reset to 0 so callers read the result from
+                // the beginning through argTextWriter.BaseStream.
                 argTextWriter.BaseStream.Seek(0, SeekOrigin.Begin);
                 argTextWriter.BaseStream.Write(ndata, 0, kn);
+                argTextWriter.BaseStream.SetLength(kn);
                 argTextWriter.BaseStream.Seek(0, SeekOrigin.Begin);
                 Result = true;
             }
             catch (Exception exec)
             {
-
+                if (tr != null)
+                    tr.Close();
 
                 // Any failure, such as a null or missing path or malformed XML, shows a message
                 // box and returns false. argTextWriter may then be null or a partly written
@@ -483,10 +487,10 @@ namespace ZENVIVEL.ReportService.Controls
                     FileStream fs = new FileStream(tempFile, FileMode.Create);
                     Char[] data = new Char[tw.BaseStream.Length];
                     StreamReader sw = new StreamReader(tw.BaseStream, Encoding.UTF8);
-                    sw.Read(data, 0, data.Length);
+                    int length = sw.Read(data, 0, data.Length);
                     sw.Close();
                     StreamWriter sr = new StreamWriter(fs, Encoding.UTF8);
-                    sr.Write(data, 0, data.Length);
+                    sr.Write(data, 0, length);
                     sr.Close();
                     fs.Close();
                     tw.Close();
@@ -515,7 +519,7 @@ namespace ZENVIVEL.ReportService.Controls
             {
                 Char[] data = new Char[xmlWriter.BaseStream.Length];
                 StreamReader textReader = new StreamReader(xmlWriter.BaseStream, Encoding.UTF8);
-                textReader.Read(data, 0, data.Length);
+                int length = textReader.Read(data, 0, data.Length);
                 textReader.Close();
 				
                 // If the old copy cannot be deleted, the text box keeps its current contents.
@@ -528,7 +532,7 @@ namespace ZENVIVEL.ReportService.Controls
                 FileStream fStream = new FileStream(currentXmlFile,FileMode.Create);
                 StreamWriter sw = new StreamWriter(fStream,Encoding.UTF8);
 
-                sw.Write(data,0,data.Length);
+                sw.Write(data,0,length);
                 sw.Close();
                 fStream.Close();
                 MyrichTextBox.LoadFile(currentXmlFile,RichTextBoxStreamType.PlainText);
@@ -600,8 +604,8 @@ namespace ZENVIVEL.ReportService.Controls
             {
                 MyrichTextBox.Select(index + column - 1, CalculateSelectionLength((index + column)));	
             }
-            // For line > 1 this is one position before the highlighted start.
-            return index + column - 1;
+            // The start of the selection, the given position.
+            return line > 1 ? index + column : index + column - 1;
         }
 
         /// <summary>
@@ -662,12 +666,12 @@ namespace ZENVIVEL.ReportService.Controls
         private void SearchText()
         {
             int pos = 0;
-            // The search starts one past the current selection start, so searching again moves to
-            // the next match. When there is no further match, Find returns -1 and the selection
-            // stays where it is.
+            // The search starts one past the current selection start, but not past the end of the
+            // text, so searching again moves to the next match. When there is no further match,
+            // Find returns -1 and the selection stays where it is.
             if (MyrichTextBox.SelectionStart != -1)
             {
-                pos = MyrichTextBox.SelectionStart + 1;
+                pos = Math.Min(MyrichTextBox.SelectionStart + 1, MyrichTextBox.TextLength);
             }
 
             int end = MyrichTextBox.Find(SearchTxtBox.Text, pos, RichTextBoxFinds.None);

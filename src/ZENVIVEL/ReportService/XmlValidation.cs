@@ -38,6 +38,7 @@ namespace ZENVIVEL.ReportService
 
             XmlSchema xs = new XmlSchema();
             xs = XmlSchema.Read(streamReader, new ValidationEventHandler(ValidationEventHandler));
+            streamReader.Close();
 
             XmlReaderSettings xmlReaderSettings = new XmlReaderSettings();
 
@@ -47,8 +48,16 @@ namespace ZENVIVEL.ReportService
 
             XmlReader xmlReader = XmlReader.Create(xmlTextReader, xmlReaderSettings);
 
-            while (xmlReader.Read())
+            try
             {
+                while (xmlReader.Read())
+                {
+                }
+            }
+            finally
+            {
+                xmlReader.Close();
+                xmlTextReader.Close();
             }
 
 

@@ -336,8 +336,9 @@ namespace ZENVIVEL.ReportService {
 			}
 		}
 		private void OpenXSDFile(object sender, System.EventArgs e) {
-			currentXSDFile = GetFileDialog("Open Schema File", "XSD Schema files (*.xsd)|*.xsd");
-			if (currentXSDFile != null){
+			string xsdFile = GetFileDialog("Open Schema File", "XSD Schema files (*.xsd)|*.xsd");
+			if (xsdFile != null){
+				currentXSDFile = xsdFile;
 				this.labelSchemaFile.Text = currentXSDFile;
 			}
 		}
