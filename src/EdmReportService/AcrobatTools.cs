@@ -108,7 +108,7 @@ namespace EdmReportService
         [DllImport("advapi32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         internal extern static bool DuplicateTokenEx(IntPtr tokenHandle, Int32 dwDesiredAccess, ref SECURITY_ATTRIBUTES lpTokenAttributes, Int32 SECURITY_IMPERSONATION_LEVEL, Int32 TOKEN_TYPE, ref IntPtr dupeTokenHandle);
 
-        private static string StripQuotes(string value)
+        internal static string StripQuotes(string value)
         {
             if (value == null)
                 return null;

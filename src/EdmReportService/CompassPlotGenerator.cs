@@ -118,14 +118,6 @@ namespace EdmReportService
                 ref STARTUPINFO lpStartupInfo,
                 out PROCESS_INFORMATION lpProcessInformation);
 
-        private static string StripQuotes(string value)
-        {
-            if (value == null)
-                return null;
-
-            return value.Replace("\"", "");
-        }
-
         public void ProcessJob(MultiCompassJob job)
         {
             lock (this)
@@ -149,25 +141,25 @@ namespace EdmReportService
 
                 string commandarguments = "";
 
-                commandarguments += " /dsn \"" + StripQuotes(job.Dsn) + "\"";
-                commandarguments += " /uid \"" + StripQuotes(job.User) + "\"";
-                commandarguments += " /pwd \"" + StripQuotes(job.Password) + "\"";
-                commandarguments += " /units \"" + StripQuotes(job.SystemId) + "\"";
+                commandarguments += " /dsn \"" + WallPlotGenerator.StripQuotes(job.Dsn) + "\"";
+                commandarguments += " /uid \"" + WallPlotGenerator.StripQuotes(job.User) + "\"";
+                commandarguments += " /pwd \"" + WallPlotGenerator.StripQuotes(job.Password) + "\"";
+                commandarguments += " /units \"" + WallPlotGenerator.StripQuotes(job.SystemId) + "\"";
 
                 //append data
                 commandarguments += " /data ";
-                commandarguments += "company=\"" + StripQuotes(job.PolicyId) + "\";";
-                commandarguments += "project=\"" + StripQuotes(job.ProjectId) + "\";";
-                commandarguments += "site=\"" + StripQuotes(job.SiteId) + "\";";
-                commandarguments += "well=\"" + StripQuotes(job.WellId) + "\";";
-                commandarguments += "wellbore=\"" + StripQuotes(job.WellboreId) + "\";";
-                commandarguments += "design=\"" + StripQuotes(job.ScenarioId) + "\"";
+                commandarguments += "company=\"" + WallPlotGenerator.StripQuotes(job.PolicyId) + "\";";
+                commandarguments += "project=\"" + WallPlotGenerator.StripQuotes(job.ProjectId) + "\";";
+                commandarguments += "site=\"" + WallPlotGenerator.StripQuotes(job.SiteId) + "\";";
+                commandarguments += "well=\"" + WallPlotGenerator.StripQuotes(job.WellId) + "\";";
+                commandarguments += "wellbore=\"" + WallPlotGenerator.StripQuotes(job.WellboreId) + "\";";
+                commandarguments += "design=\"" + WallPlotGenerator.StripQuotes(job.ScenarioId) + "\"";
 
                 //append plot
                 commandarguments += " /plot ";
-                commandarguments += "wpc=\"" + StripQuotes(job.template) + "\";";
-                commandarguments += "output=\"" + StripQuotes(job.OutputImageFile) + "\";";
-                commandarguments += "quality=\"" + StripQuotes(job.quality) + "\"";
+                commandarguments += "wpc=\"" + WallPlotGenerator.StripQuotes(job.template) + "\";";
+                commandarguments += "output=\"" + WallPlotGenerator.StripQuotes(job.OutputImageFile) + "\";";
+                commandarguments += "quality=\"" + WallPlotGenerator.StripQuotes(job.quality) + "\"";
 
                 ProcessStartInfo startinfo = new ProcessStartInfo(commandline, commandarguments);
                 startinfo.UseShellExecute = false;
