@@ -205,7 +205,7 @@ namespace EdmReportService
 
 
         /// <summary>
-        /// Sets the EDI m_ ENVIRONMENT.
+        /// Sets the EDM environment.
         /// </summary>
         public static bool SetEDMEnvironment()
         {

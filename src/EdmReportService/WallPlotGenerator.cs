@@ -152,13 +152,13 @@ namespace EdmReportService
                 procInfo.CreateNoWindow = true;
                 procInfo.WorkingDirectory = profileDir;
 
-                Process xerProc = Process.Start(procInfo);
+                Process plotProcess = Process.Start(procInfo);
 
-                xerProc.WaitForExit(300 * 1000);	// times out at 5 minutes.
-                if (!xerProc.HasExited) {
-				   	xerProc.Kill();
+                plotProcess.WaitForExit(300 * 1000);	// times out at 5 minutes.
+                if (!plotProcess.HasExited) {
+				   	plotProcess.Kill();
                 }
-                xerProc.Dispose();
+                plotProcess.Dispose();
             }
         }
     }

@@ -455,12 +455,12 @@ namespace ZENVIVEL.ReportService
 
             bool needReload = false;
 
-            if(NeedReploadReport(LogosTableName, LeftLogoName, ref leftLogoFlag))
+            if(NeedReloadReport(LogosTableName, LeftLogoName, ref leftLogoFlag))
             {
                 needReload = true;
             }
 
-            if (NeedReploadReport(LogosTableName, RightLogoName, ref rightLogoFlag))
+            if (NeedReloadReport(LogosTableName, RightLogoName, ref rightLogoFlag))
             {
                 needReload = true;
             }
@@ -477,7 +477,7 @@ namespace ZENVIVEL.ReportService
             InternalLoadReportDocument();
         }
 
-        private bool NeedReploadReport(string table, string imageName, ref ImageHolder imageFlag)
+        private bool NeedReloadReport(string table, string imageName, ref ImageHolder imageFlag)
         {
             bool reload = false;
 
@@ -528,7 +528,7 @@ namespace ZENVIVEL.ReportService
             }
             catch (Exception exp)
             {
-                Logger.Write("Exception in Report.NeedReploadReport:" + exp.Message, Logger.LogLevel.WARN, GetType());
+                Logger.Write("Exception in Report.NeedReloadReport:" + exp.Message, Logger.LogLevel.WARN, GetType());
             }
             return reload;
         }

@@ -20,10 +20,10 @@ namespace ZENVIVEL.ReportService
         #endregion
 
         #region constructor
-        public ReportConfiguration(string configuratonFile)
+        public ReportConfiguration(string configurationFile)
         {
-            fileName = configuratonFile;
-            if (string.IsNullOrEmpty(configuratonFile))
+            fileName = configurationFile;
+            if (string.IsNullOrEmpty(configurationFile))
             {
                 throw new Exception("Report Configuration name can't be empty");
             }
@@ -192,16 +192,16 @@ namespace ZENVIVEL.ReportService
                 {
                     foreach(XmlNode option in options)
                     {
-                        bool isOpton = false;
+                        bool isOption = false;
                         foreach(XmlAttribute attribute in option.Attributes)
                         {
                             if(attribute.Name == "type" && attribute.Value == "checkbox")
                             {
-                                isOpton = true;
+                                isOption = true;
                                 break;
                             }
                         }
-                        if(isOpton)
+                        if(isOption)
                         {
                             ReportDisplayOption displayOption = new ReportDisplayOption();
                             foreach(XmlAttribute attribute in option.Attributes)

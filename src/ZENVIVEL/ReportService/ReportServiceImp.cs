@@ -206,8 +206,8 @@ namespace ZENVIVEL.ReportService
                     defaultFileName = xmlNode.InnerText;
                     if (!string.IsNullOrEmpty(defaultFileName))
                     {
-                        char[] badCharators = Path.GetInvalidFileNameChars();
-                        foreach (char badChar in badCharators)
+                        char[] badCharacters = Path.GetInvalidFileNameChars();
+                        foreach (char badChar in badCharacters)
                         {
                             defaultFileName = defaultFileName.Replace(badChar, '_');
                         }
@@ -412,7 +412,7 @@ namespace ZENVIVEL.ReportService
                 {
                     viewer.MdiParent = reportViewerContainer;
                     viewer.WindowState = FormWindowState.Maximized;
-                    viewer.Text = GetAvaiableViewerTitle(report.ReportTitle);
+                    viewer.Text = GetAvailableViewerTitle(report.ReportTitle);
                     viewer.Show();
                     viewer.Activate();
 
@@ -666,8 +666,8 @@ namespace ZENVIVEL.ReportService
         }
         #endregion
 
-        #region GetAvaiableViewerTitle method 
-        private string GetAvaiableViewerTitle(string title)
+        #region GetAvailableViewerTitle method 
+        private string GetAvailableViewerTitle(string title)
         {
             for (int i = 1; i <= 1000; i++)
             {

@@ -106,9 +106,9 @@ namespace ZENVIVEL.ReportService
                     return NeedMoveContentPageForWellplan();
                 }
                 string key = GetKey(configFile);
-                RegistryKey people = Registry.CurrentUser;
+                RegistryKey currentUser = Registry.CurrentUser;
                 Logger.Write("key is " + key + " in NeedMoveContentPage method.", Logger.LogLevel.Debug, typeof(ReportUtility));
-                RegistryKey contentKey = people.OpenSubKey(key);
+                RegistryKey contentKey = currentUser.OpenSubKey(key);
                 if (contentKey == null)
                 {
                     Logger.Write("contentKey is null in NeedMoveContentPage method.", Logger.LogLevel.Debug, typeof(ReportUtility));
@@ -117,12 +117,12 @@ namespace ZENVIVEL.ReportService
                     XmlNode contentNode = doc.SelectSingleNode("/config_file/settings/options/option[@id='TableofContents']");
                     if (contentNode != null)
                     {
-                        string index = "default_value";
-                        XmlAttribute value = contentNode.Attributes[index];
+                        string defaultValueAttribute = "default_value";
+                        XmlAttribute value = contentNode.Attributes[defaultValueAttribute];
                         if (value != null && value.Value == "1")
                         {
                             XmlNode node = doc.SelectSingleNode("/config_file/settings/options/option[@id='CoverPage']");
-                            if (node != null && node.Attributes[index] != null && node.Attributes[index].Value == "1")
+                            if (node != null && node.Attributes[defaultValueAttribute] != null && node.Attributes[defaultValueAttribute].Value == "1")
                             {
                                 return 2;
                             }
@@ -157,9 +157,9 @@ namespace ZENVIVEL.ReportService
         private static int NeedMoveContentPageForWellplan()
         {
             string key = @"Software\Landmark Graphics Corporation\EDT\5000.1\Wellplan\Report Options\";
-            RegistryKey people = Registry.CurrentUser;
+            RegistryKey currentUser = Registry.CurrentUser;
             Logger.Write("key is " + key + " in NeedMoveContentPageForWellplan method.", Logger.LogLevel.Debug, typeof(ReportUtility));
-            RegistryKey contentKey = people.OpenSubKey(key);
+            RegistryKey contentKey = currentUser.OpenSubKey(key);
             if (contentKey == null)
             {
                 Logger.Write("contentKey is null in NeedMoveContentPage method.", Logger.LogLevel.Debug, typeof(ReportUtility));

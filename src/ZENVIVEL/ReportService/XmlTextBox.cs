@@ -486,12 +486,12 @@ namespace ZENVIVEL.ReportService.Controls
                 {
                     FileStream fs = new FileStream(tempFile, FileMode.Create);
                     Char[] data = new Char[tw.BaseStream.Length];
-                    StreamReader sw = new StreamReader(tw.BaseStream, Encoding.UTF8);
-                    int length = sw.Read(data, 0, data.Length);
-                    sw.Close();
-                    StreamWriter sr = new StreamWriter(fs, Encoding.UTF8);
-                    sr.Write(data, 0, length);
+                    StreamReader sr = new StreamReader(tw.BaseStream, Encoding.UTF8);
+                    int length = sr.Read(data, 0, data.Length);
                     sr.Close();
+                    StreamWriter sw = new StreamWriter(fs, Encoding.UTF8);
+                    sw.Write(data, 0, length);
+                    sw.Close();
                     fs.Close();
                     tw.Close();
                     // Set only after the copy has been written, so a failed pretty print leaves

@@ -79,14 +79,14 @@ namespace ZENVIVEL.ReportService
         {
             private XmlValidationError[] validationErrorArray;
             private int size;
-            private int capacity;
+            private int tail;
             private readonly int minGrow = 4;
 
             //Class Constructor
             public XmlValidationErrorCollection()
             {
                 validationErrorArray = new XmlValidationError[16];
-                capacity = 0;
+                tail = 0;
                 size = 0;
             }
 
@@ -142,8 +142,8 @@ namespace ZENVIVEL.ReportService
                     SetCapacity(newCapacity);
                 }
 
-                validationErrorArray[capacity] = error;
-                capacity = (capacity + 1) % validationErrorArray.Length;
+                validationErrorArray[tail] = error;
+                tail = (tail + 1) % validationErrorArray.Length;
                 size++;
 
                 return false;
@@ -152,16 +152,16 @@ namespace ZENVIVEL.ReportService
             /// <summary>Clear the Error Collection </summary>
             public void Clear()
             {
-                if (capacity > 0)
+                if (tail > 0)
                 {
                     Array.Clear(validationErrorArray, 0, size);
                 }
                 else
                 {
                     Array.Clear(validationErrorArray, 0, validationErrorArray.Length);
-                    Array.Clear(validationErrorArray, 0, capacity);
+                    Array.Clear(validationErrorArray, 0, tail);
                 }
-                capacity = 0;
+                tail = 0;
                 size = 0;
             }
             
@@ -171,18 +171,18 @@ namespace ZENVIVEL.ReportService
                 XmlValidationError[] newItems = new XmlValidationError[argCapacity];
                 if (size > 0)
                 {
-                    if (capacity > 0)
+                    if (tail > 0)
                     {
                         Array.Copy(validationErrorArray, 0, newItems, 0, size);
                     }
                     else
                     {
                         Array.Copy(validationErrorArray, 0, newItems, 0, validationErrorArray.Length);
-                        Array.Copy(validationErrorArray, 0, newItems, validationErrorArray.Length, capacity);
+                        Array.Copy(validationErrorArray, 0, newItems, validationErrorArray.Length, tail);
                     }
                 }
                 validationErrorArray = newItems;
-                capacity = size;
+                tail = size;
             }
 
             internal Object GetElement(int i)
