@@ -129,7 +129,7 @@ namespace EdmReportService
                      if(t.IndexOf(@"\") > -1){
                         t = t.Substring(t.LastIndexOf(@"\") + 1);
                      }
-                     job.template = edtDir + System.String.Format(@"Common Files\Templates\WallPlots\") + t;
+                     job.template = edtDir + @"Common Files\Templates\WallPlots\" + t;
                }
 
                 String param1 = "/\"DSN="+StripQuotes(job.Dsn);

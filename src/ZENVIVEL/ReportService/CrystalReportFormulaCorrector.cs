@@ -35,12 +35,12 @@ namespace ZENVIVEL.ReportService
                     try
                     {
                         field.Text = ReInitInFormula(formula);
-                        Logger.Write("Correct Edm Formula Successful, Formula Name:" + field.Name, Logger.LogLevel.INFO, typeof(CrystalReportFormulaCorrector));;
+                        Logger.Write("Correct Edm Formula Successful, Formula Name:" + field.Name, Logger.LogLevel.INFO, typeof(CrystalReportFormulaCorrector));
                     }
                     catch (COMException)
                     {
                         field.Text = formula;
-                        Logger.Write("Correct Edm Formula Failure, Formula Name:" + field.Name, Logger.LogLevel.WARN, typeof(CrystalReportFormulaCorrector));;
+                        Logger.Write("Correct Edm Formula Failure, Formula Name:" + field.Name, Logger.LogLevel.WARN, typeof(CrystalReportFormulaCorrector));
                     }
                 }
             }

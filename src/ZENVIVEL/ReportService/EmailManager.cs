@@ -49,9 +49,8 @@ namespace ZENVIVEL.ReportService
 						p.Dispose();
 						return true;
 					}
-					catch(Exception e)
+					catch(Exception)
 					{
-						string sz = e.Message;
 					}
 				}
 			}

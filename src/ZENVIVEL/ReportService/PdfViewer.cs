@@ -92,9 +92,9 @@ namespace ZENVIVEL.ReportService
 		{
             try
             {
-                // The empty if only reads IsLoaded. An exception from that read is taken to mean
-                // the document can no longer be used, so a new one is loaded from ReportFile.
-                if (ReportDocument.IsLoaded) { }
+                // This only reads IsLoaded. An exception from that read is taken to mean the
+                // document can no longer be used, so a new one is loaded from ReportFile.
+                bool isLoaded = ReportDocument.IsLoaded;
             }
             catch (System.Exception ex)
             {
@@ -230,7 +230,7 @@ namespace ZENVIVEL.ReportService
 		public override void Zoom(int size)
 		{
 			// The integer size is passed to setZoom as a float; for example, 150 becomes 150.0.
-			axAcroPDF.setZoom((float)size);
+			axAcroPDF.setZoom(size);
 			base.Zoom (size);
 		}
 

@@ -158,13 +158,11 @@ namespace ZENVIVEL.ReportService
                     }
                 }
 
-                DateTime st1;
-                DateTime st2;
-                st1 = System.DateTime.Now;
+                DateTime st1 = System.DateTime.Now;
                 FindSchematicPlots();
                 FindCompassPlots();
                 FindWallPlots();
-                st2 = System.DateTime.Now;
+                DateTime st2 = System.DateTime.Now;
 
                 Logger.Write("Total find plots time:" + (st2 - st1).TotalMilliseconds + " ms", Logger.LogLevel.DEBUG, this.GetType());
 
@@ -258,7 +256,7 @@ namespace ZENVIVEL.ReportService
             {//如果此schema文件存在
                 dataSet.ReadXmlSchema(schemaFile.SchemaFile);
             }       
-            if (dataSet.Tables.Contains(MetaDataTableName).Equals(false))
+            if (!dataSet.Tables.Contains(MetaDataTableName))
             {
                 DataTable metaDataTable = new DataTable(MetaDataTableName);
                 metaDataTable.Columns.Add(AttriTable, typeof(string));
@@ -284,7 +282,6 @@ namespace ZENVIVEL.ReportService
             XmlNode metaNode = xmlDataAll.SelectSingleNode("/report/metadata");
             XmlNode metaRowNode = metaNode.AppendChild(xmlDataAll.CreateElement(name));
             XmlNodeList nodes = metaNode.ChildNodes;
-            int nodeCount = nodes.Count;
 
             string lastName = string.Empty;
             string fieldName = string.Empty;
@@ -701,7 +698,7 @@ namespace ZENVIVEL.ReportService
 
             IList<string> imageNamesList = new List<string>(4);
             Random rdm = new Random();
-            string guid = rdm.Next().ToString();
+            string runId = rdm.Next().ToString();
 
             for (int i = 0; i < dstSchematicPlot.Rows.Count; i++)
             {
@@ -741,12 +738,12 @@ namespace ZENVIVEL.ReportService
 
                 String baseName = System.IO.Path.Combine(
                                     System.IO.Path.GetDirectoryName(fileName),
-                                    "schematic_plot_" + guid + "_" + i
+                                    "schematic_plot_" + runId + "_" + i
                                  );
 
                 String imageFileExtension = ".png";
 
-                schematicJob.OutputImageFile = (String)(baseName + imageFileExtension);
+                schematicJob.OutputImageFile = baseName + imageFileExtension;
 
                 imageNamesList.Add(schematicJob.OutputImageFile);
 
@@ -762,8 +759,7 @@ namespace ZENVIVEL.ReportService
                 {
                     DataRow drow = dstSchematicPlot.Rows[i];
                     String fromFileName = imageNamesList[i];
-                    Boolean bIsOriVer = false;
-                    bIsOriVer = bool.Parse(drow["is_orientation_vertical"].ToString());
+                    Boolean bIsOriVer = bool.Parse(drow["is_orientation_vertical"].ToString());
                     byte[] bytePlot = LoadSchematicPlot(fromFileName, bIsOriVer);
 
                     if (bytePlot != null)
@@ -862,7 +858,7 @@ namespace ZENVIVEL.ReportService
                                  "compass_plot_" + rdm.Next().ToString() + "_";
                 String imageFileExtension = ".png";
 
-                compassJob.OutputImageFile = (String)(baseName + imageFileExtension);
+                compassJob.OutputImageFile = baseName + imageFileExtension;
                 drow["plot"] = compassJob.OutputImageFile;
 
                 EdmReportService.CompassPlotGenerator compassGenerator = new EdmReportService.CompassPlotGenerator();
@@ -913,7 +909,7 @@ namespace ZENVIVEL.ReportService
                                  "wall_plot_" + rdm.Next().ToString() + "_";
                 String imageFileExtension = ".png";
 
-                wallJob.OutputImageFile = (String)(baseName + imageFileExtension);
+                wallJob.OutputImageFile = baseName + imageFileExtension;
                 drow["plot"] = wallJob.OutputImageFile;
 
                 EdmReportService.WallPlotGenerator wallGenerator = new EdmReportService.WallPlotGenerator();

@@ -64,7 +64,7 @@ namespace ZENVIVEL.ReportService
             lock (configFileLock)
             {
                 if (configFileLock.ContainsKey(configFile))
-                    result = (configFileLock[configFile]);
+                    result = configFileLock[configFile];
                 else
                 {
                     object fileLock = new object();
@@ -290,7 +290,7 @@ namespace ZENVIVEL.ReportService
                 report.ReportDataFile = dataFile;
                 report.Export(outputFile);
                 report.ClearReportDataSet();
-                ZENVIVEL.LogService.Logger.Write("ExportReport ends (with preload)", Logger.LogLevel.DEBUG, this.GetType());
+                Logger.Write("ExportReport ends (with preload)", Logger.LogLevel.DEBUG, this.GetType());
             }
             else
             {
@@ -302,7 +302,7 @@ namespace ZENVIVEL.ReportService
                 report.ClearReportDataSet();
                 if (!AddReport(configFile, report))
                     report.Dispose();
-                ZENVIVEL.LogService.Logger.Write("ExportReport ends (without preload)", Logger.LogLevel.DEBUG, this.GetType());
+                Logger.Write("ExportReport ends (without preload)", Logger.LogLevel.DEBUG, this.GetType());
             }
         }
         #endregion
@@ -394,8 +394,8 @@ namespace ZENVIVEL.ReportService
                     && !IsPdfReady(true))
                     return;
 
-                ViewerForm viewer = CreateViewerByType(viewerType)
-                    ;viewer.ReportDocument = report.ReportDocument;
+                ViewerForm viewer = CreateViewerByType(viewerType);
+                viewer.ReportDocument = report.ReportDocument;
                 //pass the report file name used for exporting
                 viewer.ReportFile = report.ReportFile;
                 viewer.ReportTitle = report.ReportTitle;
@@ -779,7 +779,7 @@ namespace ZENVIVEL.ReportService
                     Logger.Write("Applying A4 paper size settings exception thrown:" + ex.Message, Logger.LogLevel.ERROR, this.GetType());
                 }
 
-                rpt.PrintToPrinter((int)settings.Copies, settings.Collate, settings.FromPage, settings.ToPage);
+                rpt.PrintToPrinter(settings.Copies, settings.Collate, settings.FromPage, settings.ToPage);
 
                 //Revert the Report to the Orig.margin settings 
                 try

@@ -347,8 +347,7 @@ namespace ZENVIVEL.ReportService
                             {
                                 result = pdDoc.MovePage(i++, p);
                             }
-                            string tempFile = originalPDFPath;
-                            pdDoc.Save(1, tempFile);
+                            pdDoc.Save(1, originalPDFPath);
                             pdDoc.Close();
                             if (result)
                             {

@@ -38,7 +38,7 @@ namespace ZENVIVEL.ReportService
         protected override void OnClosed(System.EventArgs e)
         {
             // The document is freed before the base close handling runs.
-            ZENVIVEL.ReportService.Report.FreeReportDocument(this.ReportDocument);
+            Report.FreeReportDocument(this.ReportDocument);
             base.OnClosed(e);
         }
 

@@ -68,7 +68,6 @@ namespace ZENVIVEL.ReportService
             {
                 if (refresh || xmlDocumentTablesColumns == null)
                 {
-                    xmlDocumentTablesColumns = null;
                     xmlDocumentTablesColumns = new XmlDocument();
                     xmlDocumentTablesColumns.Load(fileName);
                 }

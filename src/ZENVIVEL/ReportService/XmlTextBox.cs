@@ -412,16 +412,15 @@ namespace ZENVIVEL.ReportService.Controls
 
                 // GetBuffer returns the stream's internal array, which can be longer than the
                 // data, so the loop below stops at fs.Length.
-                byte[] xodata = new byte[fs.Length];
-                xodata = fs.GetBuffer();
+                byte[] xodata = fs.GetBuffer();
                 
                 // ndata is sized to hold the copy even if every byte is a tab to expand.
                 byte[] ndata = new byte[fs.Length * Math.Max(_nTabSpaces, 1)];
 
 
                 //      \t and \r\n If required can be added to this code.
-                byte BSpace = Convert.ToByte(" ".ToCharArray()[0]);
-                byte BTab = Convert.ToByte("\t".ToCharArray()[0]);
+                byte BSpace = (byte)' ';
+                byte BTab = (byte)'\t';
 
                 // kn is the write position in ndata, and each tab becomes _nTabSpaces spaces. With
                 // 4, "a\tb" puts 'a' at 0 and spaces at 1 to 4, then kn becomes 1 + 4 - 1 + 1 = 5
@@ -430,7 +429,7 @@ namespace ZENVIVEL.ReportService.Controls
                 //Finds all Tabs and strips them out, replacing them with spaces.
                 for (int l = 0; l < fs.Length; l++)
                 {
-                    if (Convert.ToByte("\t".ToCharArray()[0]) != xodata[l])
+                    if (BTab != xodata[l])
                     {
                         ndata[kn] = xodata[l];
                     }
@@ -584,11 +583,11 @@ namespace ZENVIVEL.ReportService.Controls
                     MyrichTextBox.SelectionColor = Color.Black;
                     MyrichTextBox.SelectionFont = new Font(MyrichTextBox.Font, currentFontStyle);
                 }
-                iCurHilightedLen = CalculateSelectionLength((index + column));
+                iCurHilightedLen = CalculateSelectionLength(index + column);
                 iCurHilighted = index + column;
 
                 // Select required text.....
-                MyrichTextBox.Select(index + column, CalculateSelectionLength((index + column)));
+                MyrichTextBox.Select(index + column, CalculateSelectionLength(index + column));
 				
                 // highlight the text.......
                 FontStyle newFontStyle = MyrichTextBox.Font.Style ^ FontStyle.Bold;
@@ -602,7 +601,7 @@ namespace ZENVIVEL.ReportService.Controls
             }
             else
             {
-                MyrichTextBox.Select(index + column - 1, CalculateSelectionLength((index + column)));	
+                MyrichTextBox.Select(index + column - 1, CalculateSelectionLength(index + column));	
             }
             // The start of the selection, the given position.
             return line > 1 ? index + column : index + column - 1;

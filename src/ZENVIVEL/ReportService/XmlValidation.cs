@@ -36,8 +36,7 @@ namespace ZENVIVEL.ReportService
 
             StreamReader streamReader = new StreamReader(sXsdFile);
 
-            XmlSchema xs = new XmlSchema();
-            xs = XmlSchema.Read(streamReader, new ValidationEventHandler(ValidationEventHandler));
+            XmlSchema xs = XmlSchema.Read(streamReader, new ValidationEventHandler(ValidationEventHandler));
             streamReader.Close();
 
             XmlReaderSettings xmlReaderSettings = new XmlReaderSettings();
@@ -65,11 +64,8 @@ namespace ZENVIVEL.ReportService
         
         public void ValidationEventHandler(object sender, ValidationEventArgs args)
         {
-            int iLine = -1;
-            int iColumn = -1;
-
-            iLine = xmlTextReader.LineNumber;
-            iColumn = xmlTextReader.LinePosition;
+            int iLine = xmlTextReader.LineNumber;
+            int iColumn = xmlTextReader.LinePosition;
 
             ErrorCollection.AddXmlValidationError(iLine, iColumn, args.Message);
         }
