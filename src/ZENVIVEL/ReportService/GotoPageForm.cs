@@ -21,7 +21,7 @@ namespace ZENVIVEL.ReportService
 
         private void txtGotoPage_KeyPress(object sender, KeyPressEventArgs e)
         {
-            if ((e.KeyChar == '.' && e.KeyChar != '.') || e.KeyChar == 8)
+            if (e.KeyChar == '\b')
                 return;
 
             if (e.KeyChar < '0' || e.KeyChar > '9')
@@ -34,7 +34,7 @@ namespace ZENVIVEL.ReportService
         {
             get
             {
-                int _gotoPage = 1;
+                int _gotoPage;
                 int.TryParse(textBoxGotoPage.Text.Trim(), out _gotoPage);
                 return _gotoPage;
             }

@@ -103,7 +103,7 @@ namespace ZENVIVEL.ReportService
 				string tableName = ((XmlElement)node).GetAttribute("name");
 				if (tableName == "meta_data" || tableName == "report_labels")
 				{
-					tableName = tableName + string.Empty;
+					// The meta data and report label tables are kept whole.
 				}
 				else
 				{

@@ -12,8 +12,6 @@ using CrystalDecisions.CrystalReports.Engine;
 using CrystalDecisions.Shared;
 using ZENVIVEL.ReportService.Properties;
 
-using SD = System.Drawing;
-
 namespace ZENVIVEL.ReportService
 {
 	public class ViewerForm : Form
@@ -105,7 +103,7 @@ namespace ZENVIVEL.ReportService
 			try
 			{
                 // add logic for excel export
-                if ((formatType == ExportFormatType.Excel))
+                if (formatType == ExportFormatType.Excel)
                 {
                     // Excel exports skip ExportToDisk and are handed with the target name to
                     // ReportUtility.ExportForExcel.
@@ -181,14 +179,13 @@ namespace ZENVIVEL.ReportService
 		public virtual void ZoomToWholePage() {}
 
 		/// <summary>
-		/// Keys.LButton | Keys.Back has the same value as Keys.Tab, so the second test matches
-		/// Ctrl+Tab. Returning true marks the key as handled, so it goes no further.
+		/// Returning true marks the key as handled, so it goes no further.
 		/// </summary>
 		protected override bool  ProcessCmdKey(ref Message msg, Keys keyData)
 		{
 			// Disable ctrl+F6 and ctrl+Tab on Crystal
 			if ( keyData == ( Keys.F6 | Keys.Control ) || 
-				keyData == ( Keys.LButton | Keys.Back | Keys.Control ))
+				keyData == ( Keys.Tab | Keys.Control ))
 				return true;
 
 			return base.ProcessCmdKey(ref msg, keyData);
